@@ -7,6 +7,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Text;
 using System.Threading.Tasks;
 using Windows.Devices.HumanInterfaceDevice;
 using Windows.Storage;
@@ -22,6 +23,9 @@ namespace Stubs
         internal const string Id = "HID#VID_048D&PID_6007#Lightbar";
         internal static readonly string Selector = HidDevice.GetDeviceSelector(0xFF03, 0x01, 0x048D, 0x6007);
 
+        // Mono may finalize Console's stream at exit before a finalizer that sends a report, so the
+        // bar prints through a standard output stream of its own that is never finalized.
+        private static readonly Stream _standardOutput = Console.OpenStandardOutput();
         private static readonly List<byte[]> _received = new List<byte[]>();
         private static byte[] _featureReport = new byte[9];
         private static bool _present = true;
@@ -30,6 +34,8 @@ namespace Stubs
         /// Counts the times the bar was pulled out; a handle opened before that no longer works.
         /// </summary>
         internal static int Removals { get; private set; }
+
+        static Lightbar() => GC.SuppressFinalize(_standardOutput);
 
         /// <summary>
         /// Puts the bar in or out; the device-change event is raised separately.
@@ -61,7 +67,10 @@ namespace Stubs
 
         internal static void Receive(byte[] report)
         {
-            Console.WriteLine("Lightbar received: " + BitConverter.ToString(report).Replace('-', ' '));
+            var line = Encoding.ASCII.GetBytes(
+                "Lightbar received: " + BitConverter.ToString(report).Replace('-', ' ') + Environment.NewLine);
+            _standardOutput.Write(line, 0, line.Length);
+            _standardOutput.Flush();
             lock (_received) _received.Add(report);
 
             _featureReport = report;
