@@ -3,7 +3,6 @@
 // ServiceHost hands the work to ServiceWire's NpHost. The pipe is named after the endpoint address
 // with '/' made '.': net.pipe://localhost/A/service + B is the pipe "A.service.B". Clients use
 // ServiceWire's NpClient<TContract> on that name.
-using System.Collections.Generic;
 using ServiceWire.NamedPipes;
 
 namespace System.ServiceModel
@@ -31,7 +30,7 @@ namespace System.ServiceModel
     {
         private readonly object _singletonInstance;
         private readonly Uri _baseAddress;
-        private readonly List<NpHost> _hosts = new List<NpHost>();
+        private NpHost _host;
 
         public ServiceHost(object singletonInstance, Uri baseAddress)
         {
@@ -41,15 +40,14 @@ namespace System.ServiceModel
 
         public void AddServiceEndpoint(Type implementedContract, NetNamedPipeBinding binding, string address)
         {
-            var host = new NpHost((_baseAddress.AbsolutePath.Trim('/') + "/" + address).Replace('/', '.'));
+            _host = new NpHost((_baseAddress.AbsolutePath.Trim('/') + "/" + address).Replace('/', '.'));
             typeof(NpHost).GetMethod(nameof(NpHost.AddService))
                 .MakeGenericMethod(implementedContract)
-                .Invoke(host, new[] { _singletonInstance });
-            _hosts.Add(host);
+                .Invoke(_host, new[] { _singletonInstance });
         }
 
-        public void Open() => _hosts.ForEach(host => host.Open());
+        public void Open() => _host.Open();
 
-        public void Close() => _hosts.ForEach(host => host.Close());
+        public void Close() => _host.Close();
     }
 }

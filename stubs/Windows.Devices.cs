@@ -27,7 +27,6 @@ namespace Stubs
         // bar prints through a standard output stream of its own that is never finalized.
         private static readonly Stream _standardOutput = Console.OpenStandardOutput();
         private static readonly List<byte[]> _received = new List<byte[]>();
-        private static byte[] _featureReport = new byte[9];
         private static bool _present = true;
 
         /// <summary>
@@ -73,16 +72,19 @@ namespace Stubs
             _standardOutput.Flush();
             lock (_received) _received.Add(report);
 
-            _featureReport = report;
+            FeatureReport = report;
             if (report[1] == 0x80)
             {
-                _featureReport = new byte[9];
-                _featureReport[1] = 0x80;
-                Array.Copy(FirmwareVersion, 0, _featureReport, 2, 4);
+                FeatureReport = new byte[9];
+                FeatureReport[1] = 0x80;
+                Array.Copy(FirmwareVersion, 0, FeatureReport, 2, 4);
             }
         }
 
-        internal static byte[] FeatureReport => (byte[])_featureReport.Clone();
+        /// <summary>
+        /// What a read gives: the last report received, or the version after the version command.
+        /// </summary>
+        internal static byte[] FeatureReport { get; private set; } = new byte[9];
     }
 }
 
@@ -120,7 +122,6 @@ namespace Windows.Devices.Enumeration
 
     public enum DeviceAccessStatus
     {
-        Unspecified,
         Allowed,
         DeniedByUser,
         DeniedBySystem

@@ -32,13 +32,7 @@ namespace Windows.Storage.Streams
 
         public void WriteBytes(byte[] value) => _bytes.AddRange(value);
 
-        public IBuffer DetachBuffer()
-        {
-            var buffer = new ByteBuffer(_bytes.ToArray());
-            _bytes.Clear();
-
-            return buffer;
-        }
+        public IBuffer DetachBuffer() => new ByteBuffer(_bytes.ToArray());
 
         public void DetachStream() { }
     }
@@ -46,7 +40,6 @@ namespace Windows.Storage.Streams
     public sealed class DataReader
     {
         private readonly byte[] _bytes;
-        private int _position;
 
         private DataReader(byte[] bytes) => _bytes = bytes;
 
@@ -54,13 +47,12 @@ namespace Windows.Storage.Streams
 
         public void ReadBytes(byte[] value)
         {
-            if (_bytes.Length - _position < value.Length)
+            if (_bytes.Length < value.Length)
             {
                 throw new IndexOutOfRangeException("The buffer holds fewer bytes than asked for.");
             }
 
-            Array.Copy(_bytes, _position, value, 0, value.Length);
-            _position += value.Length;
+            Array.Copy(_bytes, value, value.Length);
         }
 
         public void DetachStream() { }
