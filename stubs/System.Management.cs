@@ -1,6 +1,6 @@
 // Stand-in for System.Management's WMI event watchers (Mono's copy throws NotImplementedException):
 // a started watcher receives the Win32_DeviceChangeEvent that Stubs.Lightbar.RaiseDeviceChange
-// raises, when its query asks for that EventType.
+// raises, when its query asks for that EventType. As WMI does, a new query stops a running watcher.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -22,7 +22,17 @@ namespace System.Management
     {
         private static readonly List<ManagementEventWatcher> _started = new List<ManagementEventWatcher>();
 
-        public WqlEventQuery Query { get; set; }
+        private WqlEventQuery _query;
+
+        public WqlEventQuery Query
+        {
+            get => _query;
+            set
+            {
+                Stop();
+                _query = value;
+            }
+        }
 
         public event EventArrivedEventHandler EventArrived;
 
@@ -36,16 +46,23 @@ namespace System.Management
             lock (_started) _started.Remove(this);
         }
 
-        internal static void Raise(int eventType)
+        /// <summary>
+        /// Gives the number of handlers that the event reached.
+        /// </summary>
+        internal static int Raise(int eventType)
         {
             ManagementEventWatcher[] watchers;
             lock (_started) watchers = _started.ToArray();
 
+            var reached = 0;
             foreach (var watcher in watchers.Where(w => w.Query != null &&
                 Regex.IsMatch(w.Query.QueryString, $@"\bEventType\s*=\s*{eventType}\b")))
             {
+                reached += watcher.EventArrived?.GetInvocationList().Length ?? 0;
                 watcher.EventArrived?.Invoke(watcher, new EventArrivedEventArgs());
             }
+
+            return reached;
         }
     }
 }

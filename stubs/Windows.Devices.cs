@@ -60,9 +60,10 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Raises Win32_DeviceChangeEvent with EventType 2 (arrival) or 3 (removal).
+        /// Raises Win32_DeviceChangeEvent with EventType 2 (arrival) or 3 (removal), and gives the
+        /// number of handlers that it reached.
         /// </summary>
-        public static void RaiseDeviceChange(int eventType) => ManagementEventWatcher.Raise(eventType);
+        public static int RaiseDeviceChange(int eventType) => ManagementEventWatcher.Raise(eventType);
 
         internal static void Receive(byte[] report)
         {
