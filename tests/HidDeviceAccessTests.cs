@@ -56,6 +56,7 @@ namespace Tests
             Lightbar.Present = true;
             await device.SendEffectToDevice(new SetEffectType());
             Assert.Equal(count + 1, Lightbar.Received.Count);
+            Assert.Equal(1, Lightbar.RaiseDeviceChange(3));
         }
 
         [Fact]
@@ -76,6 +77,7 @@ namespace Tests
             await first.SendEffectToDevice(new SetEffectType());
 
             first.DisconnectFromDevice();
+            Assert.Equal(0, Lightbar.RaiseDeviceChange(3));
             var second = HidDeviceAccess.GetHidDeviceAccessInstance;
             var count = Lightbar.Received.Count;
             await second.SendEffectToDevice(new SetEffectType());
@@ -94,7 +96,7 @@ namespace Tests
             await device.SendEffectToDevice(new SetEffectType());
 
             Lightbar.Present = true;
-            Lightbar.RaiseDeviceChange(2);
+            Assert.Equal(1, Lightbar.RaiseDeviceChange(2));
             var count = Lightbar.Received.Count;
             await device.SendEffectToDevice(new SetEffectType { Effect = 6 });
 

@@ -24,6 +24,7 @@ namespace HidDeviceAccessLibrary
 
         private HidDevice _device;
         private bool IsDeviceConnected => _device != null;
+        private readonly Task<bool> _firstConnect;
 
         private DeviceAccessInformation _deviceAccessInformation;
         private DeviceInformation _deviceInformation;
@@ -54,9 +55,9 @@ namespace HidDeviceAccessLibrary
             _isEnabledAutoReconnect = true;
 
             // The constructor starts the connect without awaiting it, so the instance can be
-            // returned before the device is open; the first read or write retries the connect if
-            // it has not finished.
-            ConnectToDevice();
+            // returned before the device is open; reads and writes wait for it to finish before
+            // they try a connect of their own.
+            _firstConnect = ConnectToDevice();
         }
 
         /// <summary>
@@ -134,8 +135,8 @@ namespace HidDeviceAccessLibrary
                 {
                     succcessfullyConnected = true;
 
-                    // The WMI watchers are started only once and only after the device has opened,
-                    // so plug events are not seen until a first successful connect.
+                    // The WMI watchers are started only when not running and only after the device
+                    // has opened, so plug events are not seen until a first successful connect.
                     if (!_watcherStarted)
                     {
                         StartDeviceWatcher();
@@ -151,6 +152,7 @@ namespace HidDeviceAccessLibrary
             uint writeBytes = 0;
             //This function accepts a byte array which is the report buffer to send, Report Id 0 is written before it.
 
+            await Task.WhenAny(_firstConnect);
             //VerifyConnectToDevice was successful.
             if (IsDeviceConnected || await ConnectToDevice())
             {
@@ -182,7 +184,7 @@ namespace HidDeviceAccessLibrary
                         _setHidFeatureReport = null;
                         // DetachBuffer has already taken the data; DetachStream is still called so
                         // the writer can be discarded without closing anything it wraps.
-                        _dataWriterObject.DetachStream();
+                        _dataWriterObject?.DetachStream();
                         _dataWriterObject = null;
                     }
                 }
@@ -198,6 +200,7 @@ namespace HidDeviceAccessLibrary
             //buffer[1] - 8 will be the report buffer.
             byte[] buffer = new byte[9];
 
+            await Task.WhenAny(_firstConnect);
             //VerifyConnectToDevice was successful.
             if (IsDeviceConnected || await ConnectToDevice())
             {
@@ -240,9 +243,12 @@ namespace HidDeviceAccessLibrary
             //Get a unique device ID selection string for our device using USB VID/PID
             string deviceSelection = HidDevice.GetDeviceSelector(0xFF03, 0x0001, 0x048D, 0x6007);
 
-            // This adds the WMI handlers again on every connect attempt, so repeated failed
-            // attempts stack further subscriptions to the same handlers.
-            RegisterForDeviceWatcherEvents();
+            // A new query stops a running WMI watcher, so the handlers and queries are set only
+            // while the watchers are stopped.
+            if (!_watcherStarted)
+            {
+                RegisterForDeviceWatcherEvents();
+            }
 
             DeviceInformationCollection DevicePoints = await DeviceInformation.FindAllAsync(deviceSelection);
 
@@ -283,16 +289,13 @@ namespace HidDeviceAccessLibrary
 
             // Stopping and unregistering only when the watchers are running keeps Stop from being
             // called on watchers that never started.
-            if (_deviceWatcher != null)
+            if (_watcherStarted)
             {
-                if (_watcherStarted)
-                {
-                    StopDeviceWatcher();
-                    UnregisterFromDeviceWatcherEvents();
-                }
-
-                _deviceWatcher = null;
+                StopDeviceWatcher();
+                UnregisterFromDeviceWatcherEvents();
             }
+
+            _deviceWatcher = null;
 
             if (_deviceAccessInformation != null)
             {
@@ -339,12 +342,15 @@ namespace HidDeviceAccessLibrary
             var deviceAdded = new WqlEventQuery(
                 "SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2");
 
+            // Each handler is removed before it is added, so failed connect attempts do not stack it.
+            watcherAdd.EventArrived -= OnDeviceAdded;
             watcherAdd.EventArrived += OnDeviceAdded;
             watcherAdd.Query = deviceAdded;
 
             var deviceRemoved = new WqlEventQuery(
                 "SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 3");
 
+            watcherRemove.EventArrived -= OnDeviceRemoved;
             watcherRemove.EventArrived += OnDeviceRemoved;
             watcherRemove.Query = deviceRemoved;
         }
