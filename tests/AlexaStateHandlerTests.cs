@@ -50,6 +50,15 @@ namespace Tests
 
                 Assert.False(host.Received(Waking));
             }
+
+            using (var host = new AlexaHostProcess("not json"))
+            {
+                host.WaitUntil(() =>
+                {
+                    host.Send("Waking");
+                    return host.Received(Waking);
+                });
+            }
         }
 
         [Fact]

@@ -71,6 +71,7 @@ namespace NssAlexaStateHandler
             Task.Run(() =>
             {
                 _hidDevice = HidDeviceAccessLibrary.HidDeviceAccess.GetHidDeviceAccessInstance;
+                _hidDevice.SetLogger(NssDebugLogger.AlexaLog);
                 SetDefaults();
                 OpenNssService();
 
@@ -81,7 +82,17 @@ namespace NssAlexaStateHandler
                 {
                     if(File.Exists(path))
                     {
-                        var settings = JsonConvert.DeserializeObject<AlexaSettings>(File.ReadAllText(path));
+                        // A file that can't be read leaves the feature on, as the service starts,
+                        // until the next save writes it anew.
+                        AlexaSettings settings = null;
+                        try
+                        {
+                            settings = JsonConvert.DeserializeObject<AlexaSettings>(File.ReadAllText(path));
+                        }
+                        catch (Exception ex)
+                        {
+                            NssDebugLogger.AlexaLog(NssDebugLogger.ExceptionMessageFormatter(ex));
+                        }
                         if(settings != null)
                         {
                             _nssData.EnableAlexa(settings.Enabled);
@@ -200,7 +211,16 @@ namespace NssAlexaStateHandler
             _nssData = new NssService(Disable, UpdateEffectSettings);
             _serviceHost = new ServiceHost(_nssData, new Uri("net.pipe://localhost/NssAlexaStateHandler/service"));
             _serviceHost.AddServiceEndpoint(typeof(INssService), new NetNamedPipeBinding(), "NssAlexaService");
-            _serviceHost.Open();
+            // A host that can't open, such as when another process holds the pipe, leaves the
+            // lightbar working without the settings service.
+            try
+            {
+                _serviceHost.Open();
+            }
+            catch (Exception ex)
+            {
+                NssDebugLogger.AlexaLog(NssDebugLogger.ExceptionMessageFormatter(ex));
+            }
         }
 
         private void SetDefaults()
