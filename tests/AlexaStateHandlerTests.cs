@@ -51,6 +51,7 @@ namespace Tests
                 Assert.False(host.Received(Waking));
             }
 
+            // A file that can't be read leaves the feature on.
             using (var host = new AlexaHostProcess("not json"))
             {
                 host.WaitUntil(() =>
