@@ -20,7 +20,7 @@ namespace HidDeviceAccessLibrary
         private static HidDeviceAccess _hidDeviceAccess = null;
         private static readonly object _singletonCreationLock = new object();
 
-        private readonly byte[] _getVersionCmd = new byte[] { 0x80, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+        private readonly byte[] _getVersionCmd = new byte[] { (byte)DefaultValue.GetVersionHeader, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
         private HidDevice _device;
         private bool IsDeviceConnected => _device != null;
@@ -95,10 +95,10 @@ namespace HidDeviceAccessLibrary
             // Layout: [0]=command, [1]=LED on/off, [2]=effect, [3]=speed, [4]=brightness,
             // [6]=direction; bytes 5 and 7 stay zero. Each value is cast to byte, so anything
             // above 255 keeps only its low 8 bits.
-            byte[] CMD_BUF = new byte[8];
+            byte[] CMD_BUF = new byte[DataWriterObjectSettings.WriteBufferSize];
             // Byte 0 is the command code; 0x80 is the version command sent by GetFwVerison, and
             // this byte marks an effect setting.
-            CMD_BUF[0] = 0x8;
+            CMD_BUF[0] = (byte)DefaultValue.SetEffectHeader;
             CMD_BUF[1] = (byte)EffectType.LedStatus;
             CMD_BUF[2] = (byte)EffectType.Effect;
             CMD_BUF[3] = (byte)EffectType.Speed;
@@ -157,7 +157,7 @@ namespace HidDeviceAccessLibrary
             if (IsDeviceConnected || await ConnectToDevice())
             {
                 //Make sure buffer is correct size. Currently this device driver uses 8 bytes data + 1 byte Report Id.
-                if (message.Length == 8)
+                if (message.Length == DataWriterObjectSettings.WriteBufferSize)
                 {
                     try
                     {
@@ -241,7 +241,7 @@ namespace HidDeviceAccessLibrary
             //Find and select our desired device interface/in/out HID descriptor endpoints.
 
             //Get a unique device ID selection string for our device using USB VID/PID
-            string deviceSelection = HidDevice.GetDeviceSelector(0xFF03, 0x0001, 0x048D, 0x6007);
+            string deviceSelection = HidDevice.GetDeviceSelector(DeviceInfo.UsagePage, DeviceInfo.UsageId, DeviceInfo.Vid, DeviceInfo.Pid);
 
             // A new query stops a running WMI watcher, so the handlers and queries are set only
             // while the watchers are stopped.
@@ -383,7 +383,7 @@ namespace HidDeviceAccessLibrary
                 if (!IsDeviceConnected && _isEnabledAutoReconnect)
                 {
                     DeviceInformationCollection Devices = await DeviceInformation.FindAllAsync(
-                        HidDevice.GetDeviceSelector(0xFF03, 1, 0x048D, 0x6007));
+                        HidDevice.GetDeviceSelector(DeviceInfo.UsagePage, DeviceInfo.UsageId, DeviceInfo.Vid, DeviceInfo.Pid));
 
                     if (Devices.Any())
                     {
@@ -401,8 +401,8 @@ namespace HidDeviceAccessLibrary
             // longer enumerated.
             if (IsDeviceConnected)
             {
-                DeviceInformationCollection Devices = await Windows.Devices.Enumeration.DeviceInformation.FindAllAsync(
-                    HidDevice.GetDeviceSelector(0xFF03, 1, 0x048D, 0x6007));
+                DeviceInformationCollection Devices = await DeviceInformation.FindAllAsync(
+                    HidDevice.GetDeviceSelector(DeviceInfo.UsagePage, DeviceInfo.UsageId, DeviceInfo.Vid, DeviceInfo.Pid));
 
                 if (!Devices.Any())
                 {

@@ -70,7 +70,7 @@ namespace NssAlexaStateHandler
             // arrive before it finishes are ignored until the flag below is set.
             Task.Run(() =>
             {
-                _hidDevice = HidDeviceAccessLibrary.HidDeviceAccess.GetHidDeviceAccessInstance;
+                _hidDevice = HidDeviceAccess.GetHidDeviceAccessInstance;
                 _hidDevice.SetLogger(NssDebugLogger.AlexaLog);
                 SetDefaults();
                 OpenNssService();
